@@ -163,7 +163,7 @@ namespace UpdateBuilder
             {
                 totalCount = int.Parse(XorDecrypt(br.ReadString()));
                 totalSize = long.Parse(XorDecrypt(br.ReadString()));
-                while (br.PeekChar() > 0)
+                while (fs.Position < fs.Length)
                 {
                     var entry = new FileEntry
                     {
