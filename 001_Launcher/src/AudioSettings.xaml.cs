@@ -279,7 +279,7 @@ namespace Launcher
                         {
                             var first = archive.Entries.FirstOrDefault(e => !string.IsNullOrEmpty(e.FullName));
                             bool hasTopFolder = first != null &&
-                                first.FullName.StartsWith(Path.GetFileName(targetSubfolder), StringComparison.OrdinalIgnoreCase);
+                                first.FullName.Replace('\\', '/').StartsWith(Path.GetFileName(targetSubfolder) + "/", StringComparison.OrdinalIgnoreCase);
                             string extractRoot = hasTopFolder ? Path.GetDirectoryName(targetDir) : targetDir;
                             System.IO.Compression.ZipFile.ExtractToDirectory(tempZip, extractRoot);
                         }

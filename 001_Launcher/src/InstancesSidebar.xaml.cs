@@ -216,16 +216,22 @@ namespace Launcher
             if (mains.Count == 0) return;
 
             var moni = SystemParameters.WorkArea;
-            // Mantenemos un hueco de 100px a la derecha del workarea para el sidebar.
-            int workLeft = (int)moni.Left;
-            int workTop = (int)moni.Top;
-            int workWidth = (int)moni.Width - TileSidebarReservedWidth;
-            int workHeight = (int)moni.Height;
+            // WorkArea viene en unidades WPF; GetWindowRect/SetWindowPos usan píxeles físicos.
+            var dpi = VisualTreeHelper.GetDpi(this);
+            // Mantenemos un hueco de 100 unidades a la derecha del workarea para el sidebar.
+            int workLeft = (int)(moni.Left * dpi.DpiScaleX);
+            int workTop = (int)(moni.Top * dpi.DpiScaleY);
+            int workWidth = (int)((moni.Width - TileSidebarReservedWidth) * dpi.DpiScaleX);
+            int workHeight = (int)(moni.Height * dpi.DpiScaleY);
 
             // Pass 1: snapshot de tamaños REALES de cada Main
             var list = new List<(IntPtr Hwnd, int W, int H)>();
             foreach (var item in mains)
             {
+                // Restauramos las que estaban minimizadas al hacer tile (sino se quedan
+                // minimizadas y el usuario cree que el tiling no funcionó). Antes de medir:
+                // minimizada, GetWindowRect da el rectángulo del icono, no el de la ventana.
+                NativeWindow.ShowWindow(item.LastKnownHandle, NativeWindow.SW_RESTORE);
                 NativeWindow.RECT r;
                 if (!NativeWindow.GetWindowRect(item.LastKnownHandle, out r)) continue;
                 list.Add((item.LastKnownHandle, r.Right - r.Left, r.Bottom - r.Top));
@@ -254,10 +260,6 @@ namespace Launcher
                 // Y-clamp: si un Main es más alto que el espacio restante, lo subimos
                 // para que su base no salga de la pantalla.
                 if (y + h > workTop + workHeight) y = Math.Max(workTop, workTop + workHeight - h);
-
-                // Restauramos las que estaban minimizadas al hacer tile (sino se quedan
-                // minimizadas y el usuario cree que el tiling no funcionó).
-                NativeWindow.ShowWindow(hwnd, NativeWindow.SW_RESTORE);
 
                 NativeWindow.SetWindowPos(hwnd, IntPtr.Zero,
                     x, y, 0, 0,
