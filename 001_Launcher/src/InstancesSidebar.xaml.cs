@@ -50,7 +50,7 @@ namespace Launcher
 
         // Throttle del Add: clicks hijos de un mismo gesto físico (doble click,
         // trackpad con tap creciente) caen en <100ms y deben ser ignorados.
-        private static readonly TimeSpan AddClickThrottle = TimeSpan.FromMilliseconds(100);
+        private static readonly TimeSpan AddClickThrottle = TimeSpan.FromMilliseconds(AddClickThrottleMs);
         private DateTime _lastAddClickAt = DateTime.MinValue;
 
         // Ráfaga de refrescos tras abrir el sidebar o lanzar un Main: polling rápido
@@ -112,7 +112,7 @@ namespace Launcher
             Left = SystemParameters.WorkArea.Right - Width;
             SizeChanged += (s, e) => RepositionToBottom();
 
-            _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+            _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(RefreshIntervalMs) };
             _refreshTimer.Tick += (s, e) => RefreshInstances();
             _refreshTimer.Start();
 
@@ -127,7 +127,7 @@ namespace Launcher
 
         private void RepositionToBottom()
         {
-            Top = SystemParameters.WorkArea.Bottom - ActualHeight - 20;
+            Top = SystemParameters.WorkArea.Bottom - ActualHeight - BottomMargin;
         }
 
         #region Hotkeys & Foreground hook
@@ -425,7 +425,7 @@ namespace Launcher
             if (!_hadInstancesBefore) return;
 
             _emptyTickCount++;
-            if (_emptyTickCount < 3) return;
+            if (_emptyTickCount < EmptyTicksBeforeClose) return;
 
             // Ya no quedan instancias del juego — cerrar todo lo relacionado
             _refreshTimer.Stop();
@@ -599,8 +599,8 @@ namespace Launcher
             if (arrow != null) arrow.Text = _isCollapsed ? "▲" : "▼";
 
             var ease = new CubicEase { EasingMode = EasingMode.EaseInOut };
-            TimeSpan duration = TimeSpan.FromMilliseconds(240);
-            TimeSpan fadeDuration = TimeSpan.FromMilliseconds(160);
+            TimeSpan duration = TimeSpan.FromMilliseconds(CollapseAnimMs);
+            TimeSpan fadeDuration = TimeSpan.FromMilliseconds(CollapseFadeMs);
 
             if (_isCollapsed)
             {
