@@ -28,9 +28,9 @@ namespace Launcher
         public AudioSettings()
         {
             InitializeComponent();
-            this.MouseDown += MainBgr_MouseDown;
-            this.PreviewMouseDown += MainBgr_PreviewMouseDown;
-            this.PreviewMouseUp += MainBgr_PreviewMouseUp;
+            this.MouseDown += Window_MouseDown;
+            this.PreviewMouseDown += Window_PreviewMouseDown;
+            this.PreviewMouseUp += Window_PreviewMouseUp;
             this.Opacity = 0;
             this.Loaded += (s, e) => PlayOpenAnimation();
         }
@@ -49,17 +49,17 @@ namespace Launcher
             RootScale.BeginAnimation(ScaleTransform.ScaleYProperty, scale);
         }
 
-        private void MainBgr_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void Window_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             _isPressed = e.ChangedButton == MouseButton.Left;
         }
 
-        private void MainBgr_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        private void Window_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             _isPressed = false;
         }
 
-        private void MainBgr_MouseDown(object sender, MouseEventArgs e)
+        private void Window_MouseDown(object sender, MouseEventArgs e)
         {
             if (_isPressed) { DragMove(); }
         }

@@ -179,11 +179,11 @@ namespace Launcher
 
         private void UpdateActiveInstance(IntPtr activeHwnd)
         {
-            uint activeTid = 0;
-            if (activeHwnd != IntPtr.Zero) NativeWindow.GetWindowThreadProcessId(activeHwnd, out activeTid);
+            uint activePid = 0;
+            if (activeHwnd != IntPtr.Zero) NativeWindow.GetWindowThreadProcessId(activeHwnd, out activePid);
             foreach (var item in _instances)
             {
-                item.IsActive = activeTid != 0 && item.ProcessId == (int)activeTid;
+                item.IsActive = activePid != 0 && item.ProcessId == (int)activePid;
             }
         }
 
@@ -215,14 +215,14 @@ namespace Launcher
             var mains = _instances.Where(i => i.LastKnownHandle != IntPtr.Zero).ToList();
             if (mains.Count == 0) return;
 
-            var moni = SystemParameters.WorkArea;
+            var workArea = SystemParameters.WorkArea;
             // WorkArea viene en unidades WPF; GetWindowRect/SetWindowPos usan píxeles físicos.
             var dpi = VisualTreeHelper.GetDpi(this);
             // Mantenemos un hueco de 100 unidades a la derecha del workarea para el sidebar.
-            int workLeft = (int)(moni.Left * dpi.DpiScaleX);
-            int workTop = (int)(moni.Top * dpi.DpiScaleY);
-            int workWidth = (int)((moni.Width - TileSidebarReservedWidth) * dpi.DpiScaleX);
-            int workHeight = (int)(moni.Height * dpi.DpiScaleY);
+            int workLeft = (int)(workArea.Left * dpi.DpiScaleX);
+            int workTop = (int)(workArea.Top * dpi.DpiScaleY);
+            int workWidth = (int)((workArea.Width - TileSidebarReservedWidth) * dpi.DpiScaleX);
+            int workHeight = (int)(workArea.Height * dpi.DpiScaleY);
 
             // Pass 1: snapshot de tamaños REALES de cada Main
             var list = new List<(IntPtr Hwnd, int W, int H)>();
