@@ -91,8 +91,7 @@ namespace UpdateBuilder
             long totalSize = 0;
             foreach (string rel in files)
             {
-                FileInfo fi = new FileInfo(Path.Combine(opts.SourceFolder, rel));
-                totalSize += fi.Length;
+                totalSize += new FileInfo(Path.Combine(opts.SourceFolder, rel)).Length;
             }
 
             string dir = Path.GetDirectoryName(opts.OutputPath);
@@ -106,7 +105,6 @@ namespace UpdateBuilder
                 bw.Write(XorEncrypt(totalSize.ToString()));
 
                 var p = new Progress { TotalFiles = files.Count, TotalSize = totalSize };
-                int scanned = 0;
                 foreach (string rel in files)
                 {
                     string full = Path.Combine(opts.SourceFolder, rel);
@@ -119,8 +117,7 @@ namespace UpdateBuilder
                     bw.Write(XorEncrypt(hash));
                     bw.Write(XorEncrypt(size.ToString()));
 
-                    scanned++;
-                    p.FilesScanned = scanned;
+                    p.FilesScanned++;
                     p.CurrentFile = pathWin;
                     p.CurrentHash = hash;
                     if (onProgress != null) onProgress(p);
@@ -140,7 +137,7 @@ namespace UpdateBuilder
                 byte[] hash = crc.ComputeHash(data);
 
                 var sb = new StringBuilder(hash.Length * 2);
-                foreach (byte b in hash) sb.Append(b.ToString("x2").ToUpper());
+                foreach (byte b in hash) sb.Append(b.ToString("X2"));
                 return sb.ToString();
             }
         }
@@ -171,9 +168,7 @@ namespace UpdateBuilder
                         Hash = XorDecrypt(br.ReadString()),
                     };
                     // 3er campo (tamaño)
-                    long sz;
-                    long.TryParse(XorDecrypt(br.ReadString()), out sz);
-                    entry.Size = sz;
+                    long.TryParse(XorDecrypt(br.ReadString()), out entry.Size);
                     list.Add(entry);
                 }
             }
