@@ -224,7 +224,7 @@ namespace Launcher
             int workWidth = (int)((workArea.Width - TileSidebarReservedWidth) * dpi.DpiScaleX);
             int workHeight = (int)(workArea.Height * dpi.DpiScaleY);
 
-            // Pass 1: snapshot de tamaños REALES de cada Main
+            // Snapshot de tamaños REALES de cada Main
             var list = new List<(IntPtr Hwnd, int W, int H)>();
             foreach (var item in mains)
             {

@@ -37,7 +37,7 @@ namespace UpdateBuilder
         {
             public int FilesScanned;
             public int TotalFiles;
-            public long TotalSize;      // long, no string
+            public long TotalSize;
             public string CurrentFile;
             public string CurrentHash;
         }
